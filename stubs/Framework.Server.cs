@@ -28,6 +28,7 @@ namespace Microsoft.TeamFoundation.Framework.Server
     /// </summary>
     public interface IVssRequestContext
     {
+        T GetService<T>();
     }
 
     /// <summary>
