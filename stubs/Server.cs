@@ -30,6 +30,11 @@ namespace Microsoft.TeamFoundation.Server
         public List<WorkItem> WorkItems { get; set; } = new List<WorkItem>();
 
         /// <summary>
+        /// The client connections that are open to the server.
+        /// </summary>
+        public int Connections { get; private set; }
+
+        /// <summary>
         /// Makes the server reachable at its URI.
         /// </summary>
         public void Start()
@@ -50,7 +55,16 @@ namespace Microsoft.TeamFoundation.Server
                     throw new WebException(String.Format("No server answers at {0}.", uri), WebExceptionStatus.ConnectFailure);
                 }
 
+                server.Connections++;
                 return server;
+            }
+        }
+
+        public void Disconnect()
+        {
+            lock (Started)
+            {
+                Connections--;
             }
         }
 
@@ -90,9 +104,9 @@ namespace Microsoft.TeamFoundation.Client
     /// <summary>
     /// A client connection to the server known by the URI; it fails when none answers there.
     /// </summary>
-    public class TfsTeamProjectCollection
+    public class TfsTeamProjectCollection : IDisposable
     {
-        private readonly StandInServer server;
+        private StandInServer server;
 
         public TfsTeamProjectCollection(Uri uri)
         {
@@ -110,6 +124,15 @@ namespace Microsoft.TeamFoundation.Client
         public T GetService<T>()
         {
             return typeof(T) == typeof(WorkItemStore) ? (T)(object)new WorkItemStore(server) : server.GetService<T>();
+        }
+
+        public void Dispose()
+        {
+            if (server != null)
+            {
+                server.Disconnect();
+                server = null;
+            }
         }
     }
 }

@@ -56,6 +56,18 @@ namespace Tests
             Assert.Equal(new[] { "ann@example.com", "jdoe@example.com", "mary@example.com" }, MailedTo());
             Assert.All(smtp.ReceivedEmail, mail => Assert.Equal("Backend Work Item Changed: Bug 1 - Build fails on Linux", mail.Subject));
             Assert.Contains("URL: http://localhost:8080/tfs/DefaultCollection/_workitems/edit/1", smtp.ReceivedEmail[0].MessageParts[0].BodyData);
+            Assert.Equal(0, server.Connections);
+        }
+
+        [Fact]
+        public void MissingSslAndAnonymousSettingsCountAsOff()
+        {
+            server.Registry.Remove("/Service/Integration/Settings/SmtpEnableSsl");
+            server.Registry.Remove("/Service/Integration/Settings/SmtpAnonymousAuth");
+
+            Create("ann@example.com");
+
+            Assert.Equal(new[] { "ann@example.com" }, MailedTo());
         }
 
         [Fact]

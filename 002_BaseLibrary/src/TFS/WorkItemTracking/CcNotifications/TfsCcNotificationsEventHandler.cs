@@ -91,7 +91,7 @@ namespace TFS.WorkItemTracking.CcNotifications
 
                         // Opens a client connection back to this same server through its own URI
                         // so the client object model can load the full work item.
-                        var collection = new TfsTeamProjectCollection(
+                        using var collection = new TfsTeamProjectCollection(
                             locationService.GetSelfReferenceUri(
                                 requestContext,
                                 locationService.GetServerAccessMapping(requestContext)
@@ -175,8 +175,8 @@ namespace TFS.WorkItemTracking.CcNotifications
                                         SendMail(
                                             smtpHost,
                                             int.Parse(smtpPortString),
-                                            bool.Parse(smtpEnableSsl),
-                                            bool.Parse(smtpAnonymousAuth),
+                                            !string.IsNullOrEmpty(smtpEnableSsl) && bool.Parse(smtpEnableSsl),
+                                            !string.IsNullOrEmpty(smtpAnonymousAuth) && bool.Parse(smtpAnonymousAuth),
                                             smtpUser,
                                             smtpPassword,
                                             fromAddress,
