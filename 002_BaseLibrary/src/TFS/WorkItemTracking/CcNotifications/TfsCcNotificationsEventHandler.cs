@@ -255,8 +255,7 @@ namespace TFS.WorkItemTracking.CcNotifications
                 return false;
             }
 
-            string fileContent = File.ReadAllText(templateFilePath);
-            text = fileContent;
+            text = File.ReadAllText(templateFilePath);
             return true;
         }
 
